@@ -127,8 +127,11 @@ namespace TenthRiftSetup {
             await Release.WaitForClient(args, GameExe, m => Say(m, -1));
         }
 
+        // Mono has no COM activation; its stand-in in stubs/WScriptShell writes plain text shortcut files.
+        private static dynamic Shell() { try { return Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")); } catch (NotImplementedException) { return new WScriptShell(); } }
+
         private void Shortcut(string file, string target, string arguments) {
-            dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+            dynamic shell = Shell();
             dynamic link = shell.CreateShortcut(file); link.TargetPath = target; link.Arguments = arguments; link.WorkingDirectory = Path.GetDirectoryName(target); link.IconLocation = target + ",0"; link.Save();
         }
 
@@ -161,7 +164,7 @@ namespace TenthRiftSetup {
                 location.Enabled = false; browse.Enabled = false;
                 InstallDiagnostics.Mark("release.verify_feed");
                 Release.SafePath(root); InstallLocation.BeginDestination(root); Say("Checking the signed published release...", 0);
-                byte[] feedBytes = await Release.Get("https://203.0.113.10/downloads/pc-release/latest.json", 65536, cancellation.Token);
+                byte[] feedBytes = await Release.Get(Release.FeedUrl, 65536, cancellation.Token);
                 Dictionary<string, object> feed = Release.Envelope(feedBytes, "ttr.pc-release.v1"); Release.CheckFeed(feed); long rev = Release.Num(feed, "revision");
                 string receiptPath = Path.Combine(root, "Game", "TheTenthRift", "ReleaseReceipt.json");
                 if (File.Exists(receiptPath)) {
@@ -221,7 +224,7 @@ namespace TenthRiftSetup {
                 Registry.CurrentUser.DeleteSubKeyTree("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\TheTenthRiftPC", false);
                 foreach (string shortcut in new[] { Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "The Tenth Rift", "The Tenth Rift.lnk"), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "The Tenth Rift.lnk") }) {
                     if (!File.Exists(shortcut)) continue;
-                    dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")); dynamic link = shell.CreateShortcut(shortcut);
+                    dynamic shell = Shell(); dynamic link = shell.CreateShortcut(shortcut);
                     if (string.Equals((string)link.TargetPath, GameExe, StringComparison.OrdinalIgnoreCase)) File.Delete(shortcut);
                 }
                 string script = ""

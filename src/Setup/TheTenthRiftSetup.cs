@@ -25,8 +25,8 @@ namespace TenthRiftSetup
         throw new Exception("Choose a game subfolder, not the root of a drive.");
       var windows = Environment.GetFolderPath(
         Environment.SpecialFolder.Windows).TrimEnd(Path.DirectorySeparatorChar);
-      if (string.Equals(full, windows, StringComparison.OrdinalIgnoreCase) ||
-          full.StartsWith(windows + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+      if (windows.Length > 0 && (string.Equals(full, windows, StringComparison.OrdinalIgnoreCase) ||
+          full.StartsWith(windows + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
         throw new Exception("Choose a game folder outside Windows.");
       return full;
     }
