@@ -15,8 +15,9 @@ namespace TenthRiftSetup
 {
 static class Release
 {
-    internal static readonly string FeedUrl = (Environment.GetEnvironmentVariable("TTR_RELEASE_ORIGIN") ?? "https://203.0.113.10") + "/downloads/pc-release/latest.json";
-    internal static readonly string DownloadPrefix = (Environment.GetEnvironmentVariable("TTR_RELEASE_ORIGIN") ?? "https://203.0.113.10") + "/downloads/releases/PC-Build";
+    static readonly string Origin = Environment.GetEnvironmentVariable("TTR_RELEASE_ORIGIN") ?? "https://203.0.113.10";
+    internal static readonly string FeedUrl = Origin + "/downloads/pc-release/latest.json";
+    internal static readonly string DownloadPrefix = Origin + "/downloads/releases/PC-Build";
     internal const int MinimumRelease = 61;
     internal static string Resource(string name)
     {
