@@ -13,11 +13,12 @@ dotnet build "$here/Publisher" -nologo -v q
 mono "$here/Publisher/bin/Debug/net48/ReleasePublisher.exe" "$game" "$revision" "$installer" "$site"
 mkdir -p "$state"
 if [ ! -f "$state/localhost.crt" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=The Tenth Rift stand-in CA" -keyout "$state/ca.key" -out "$state/ca.crt"
+  stamp=$(date +%s)
+  openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=The Tenth Rift stand-in CA $stamp" -keyout "$state/ca.key" -out "$state/ca.crt"
   openssl req -newkey rsa:2048 -nodes -subj /CN=localhost -keyout "$state/localhost.key" -out "$state/localhost.csr"
   printf 'subjectAltName=DNS:localhost\nextendedKeyUsage=serverAuth\n' > "$state/localhost.ext"
   openssl x509 -req -in "$state/localhost.csr" -CA "$state/ca.crt" -CAkey "$state/ca.key" -CAcreateserial -days 30 -extfile "$state/localhost.ext" -out "$state/localhost.crt"
-  cp "$state/ca.crt" /usr/local/share/ca-certificates/ttr-stand-in-ca.crt
+  cp "$state/ca.crt" "/usr/local/share/ca-certificates/ttr-stand-in-ca-$stamp.crt"
   update-ca-certificates
 fi
 sed -e "s|@STATE@|$state|g" -e "s|@SITE@|$site|g" "$here/nginx.conf" > "$state/nginx.conf"
