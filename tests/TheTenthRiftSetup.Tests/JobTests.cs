@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -46,6 +47,16 @@ namespace TenthRiftSetup.Tests
         {
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => site.Install(site.Publish(61), cancel: new CancellationTokenSource()));
             Assert.False(Directory.Exists(Path.Combine(site.Root, "Game")));
+        }
+
+        [Fact]
+        public async Task TheUpdateWaitsUntilTheGameThatStartedItHasClosed()
+        {
+            var shell = Process.Start(new ProcessStartInfo("sh", "-c 'sleep 3 & echo $!'") { RedirectStandardOutput = true, UseShellExecute = false });
+            int pid = int.Parse(shell.StandardOutput.ReadLine());
+            var clock = Stopwatch.StartNew();
+            await Release.WaitForClient(new[] { "--wait-pid", pid.ToString() }, site.Pak, status => { });
+            Assert.True(clock.Elapsed > TimeSpan.FromSeconds(2));
         }
 
         [Fact]

@@ -65,7 +65,7 @@ static class Release
             {
                 if (Enumerable.Contains(args, "--update") && !string.Equals(p.MainModule.FileName, gameExe, StringComparison.OrdinalIgnoreCase)) throw new Exception("The update parent is not this installation.");
                 status("Waiting for this game client to close...");
-                if (!await Task.Run(() => p.WaitForExit(60000)).ConfigureAwait(false)) throw new Exception("Close the game to continue. No installation files were changed.");
+                if (!await Task.Run(() => SpinWait.SpinUntil(() => p.HasExited, 60000)).ConfigureAwait(false)) throw new Exception("Close the game to continue. No installation files were changed.");
             }
         }
         catch (ArgumentException) { }
