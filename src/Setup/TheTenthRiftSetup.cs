@@ -100,6 +100,8 @@ namespace TenthRiftSetup
           }
         }
         catch (ArgumentException) { }
+        catch (InvalidOperationException) { }
+        catch (System.ComponentModel.Win32Exception) { }
       }
 
       using var key = Registry.CurrentUser.OpenSubKey(

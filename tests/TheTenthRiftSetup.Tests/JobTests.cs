@@ -57,6 +57,16 @@ namespace TenthRiftSetup.Tests
             var clock = Stopwatch.StartNew();
             await Release.WaitForClient(new[] { "--wait-pid", pid.ToString() }, site.Pak, status => { });
             Assert.True(clock.Elapsed > TimeSpan.FromSeconds(2));
+            for (int i = 0; i < 10; i++)
+                using (var game = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false }))
+                {
+                    // the game ends as the update starts: its id is still found, its module is gone
+                    var args = new[] { "--update", "--wait-pid", game.Id.ToString() };
+                    InstallLocation.Resolve(args);
+                    try { await Release.WaitForClient(args, site.Pak, status => { }); }
+                    catch (Exception e) when (e.Message == "The update parent is not this installation.") { }
+                    InstallLocation.Resolve(args);
+                }
         }
 
         [Fact]

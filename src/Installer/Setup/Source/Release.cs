@@ -69,6 +69,7 @@ static class Release
             }
         }
         catch (ArgumentException) { }
+        catch (InvalidOperationException) { }
     }
     internal static Dictionary<string, object> Envelope(byte[] bytes, string expected)
     {
