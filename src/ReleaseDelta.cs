@@ -140,8 +140,7 @@ namespace TenthRiftSetup
             {
                 string dir = pending.Pop();
                 Release.SafePath(dir);
-                string[] children = Directory.GetFileSystemEntries(dir);
-                foreach (string child in children)
+                foreach (string child in Directory.GetFileSystemEntries(dir))
                 {
                     Release.SafePath(child);
                     if (Directory.Exists(child)) pending.Push(child);
@@ -193,7 +192,7 @@ namespace TenthRiftSetup
                         }
                         bool deflate = stored.Length < length;
                         if (!deflate) { stored = new byte[length]; Buffer.BlockCopy(buffer, 0, stored, 0, length); }
-                        if (part == null || part.Length + stored.Length > (long)1024 * 1024 * 1536)
+                        if (part == null || part.Length + stored.Length > 1536L * 1024 * 1024)
                         {
                             close(); partNumber++;
                             partPath = Path.Combine(assets, "TheTenthRiftBuild" + revision + ".blocks" + partNumber.ToString("00") + ".bin");
@@ -372,7 +371,7 @@ namespace TenthRiftSetup
                 throw new Exception("Content manifest exceeds its bounds.");
             foreach (var part in parts)
             {
-                Release.CheckDescriptor(part, 2147483647L);
+                Release.CheckDescriptor(part, int.MaxValue);
                 if (!Release.Str(part, "url").Contains("/PC-Build" + Release.Num(feed, "revision") + "-alpha/")) throw new Exception("Mixed content revisions.");
             }
             var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -396,7 +395,7 @@ namespace TenthRiftSetup
                 if (rowBytes != Release.Num(row, "bytes")) throw new Exception("File recipe size differs.");
                 logicalBytes = checked(logicalBytes + rowBytes);
             }
-            if (!paths.Contains("TheTenthRift/ReleaseFiles.json") || !paths.Contains("TheTenthRift/ReleaseReceipt.json") || logicalBytes > (long)64 * 1024 * 1024 * 1024)
+            if (!paths.Contains("TheTenthRift/ReleaseFiles.json") || !paths.Contains("TheTenthRift/ReleaseReceipt.json") || logicalBytes > 64L * 1024 * 1024 * 1024)
                 throw new Exception("Incomplete game content manifest.");
             Release.SafePath(oldGame); Release.SafePath(staging); Release.SafePath(cache);
             Directory.CreateDirectory(staging); Directory.CreateDirectory(cache);
@@ -420,12 +419,12 @@ namespace TenthRiftSetup
                     if (sources.ContainsKey(hash)) continue;
                     var block = (Dictionary<string, object>)blocks[hash]; long raw = Release.Num(block, "bytes");
                     string cached = Path.Combine(cache, hash + ".raw"); Release.SafePath(cached);
-                    if (File.Exists(cached) && new FileInfo(cached).Length == (long)raw && Release.HashFile(cached) == hash)
+                    if (File.Exists(cached) && new FileInfo(cached).Length == raw && Release.HashFile(cached) == hash)
                     { sources.Add(hash, new SourceBlock { Path = cached, Offset = 0, Bytes = (int)raw }); result.CachedBytes += raw; }
                     else { missing.Add(hash); downloadBytes += Release.Num(block, "stored_bytes"); rawMissing += raw; }
                 }
             }, token);
-            if (new DriveInfo(Path.GetPathRoot(staging)).AvailableFreeSpace < logicalBytes + rawMissing + (long)512 * 1024 * 1024)
+            if (new DriveInfo(Path.GetPathRoot(staging)).AvailableFreeSpace < logicalBytes + rawMissing + 512L * 1024 * 1024)
                 throw new Exception("More free space is needed to prepare the update safely.");
             long received = 0;
             Action<int> report = null;
@@ -450,16 +449,16 @@ namespace TenthRiftSetup
                 byte[] data = Decode(block, stored, hash);
                 string cached = Path.Combine(cache, hash + ".raw");
                 // Publish only verified bytes.
-                string part2 = cached + "." + Guid.NewGuid().ToString("N") + ".part";
-                Release.SafePath(part2);
-                using (FileStream output = new FileStream(part2, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                string partial = cached + "." + Guid.NewGuid().ToString("N") + ".part";
+                Release.SafePath(partial);
+                using (FileStream output = new FileStream(partial, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 { output.Write(data, 0, data.Length); output.Flush(true); }
                 if (File.Exists(cached))
                 {
                     Release.SafePath(cached);
                     File.Move(cached, cached + ".invalid-" + Guid.NewGuid().ToString("N"));
                 }
-                File.Move(part2, cached);
+                File.Move(partial, cached);
                 sources.Add(hash, new SourceBlock { Path = cached, Offset = 0, Bytes = data.Length });
                 result.DownloadedBytes += stored.Length;
             }
