@@ -63,7 +63,7 @@ static class Release
         {
             using (var p = Process.GetProcessById(pid))
             {
-                if (Enumerable.Contains(args, "--update") && !string.Equals(p.MainModule.FileName, gameExe, StringComparison.OrdinalIgnoreCase)) throw new Exception("The update parent is not this installation.");
+                if (args.Contains("--update") && !string.Equals(p.MainModule.FileName, gameExe, StringComparison.OrdinalIgnoreCase)) throw new Exception("The update parent is not this installation.");
                 status("Waiting for this game client to close...");
                 if (!await Task.Run(() => SpinWait.SpinUntil(() => p.HasExited, 60000)).ConfigureAwait(false)) throw new Exception("Close the game to continue. No installation files were changed.");
             }
@@ -191,16 +191,12 @@ static class Release
     private static void SaveSwap(string journal, Dictionary<string, object> record, bool commit)
     {
         string partial = journal + "." + Guid.NewGuid().ToString("N") + ".part";
-        FileStream stream = null;
-        byte[] data;
-        try
+        using (var stream = new FileStream(partial, FileMode.CreateNew, FileAccess.Write, FileShare.None))
         {
-            stream = new FileStream(partial, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-            data = Encoding.UTF8.GetBytes(Json.Serialize(record));
+            byte[] data = Encoding.UTF8.GetBytes(Json.Serialize(record));
             stream.Write(data, 0, data.Length);
             stream.Flush(true);
         }
-        finally { if (stream != null) stream.Dispose(); }
         if (commit) File.Replace(partial, journal, null);
         else File.Move(partial, journal);
     }
